@@ -25,6 +25,14 @@ namespace Celeste.Mod.BrisaniaDSides{
             BadelineDummy dummy;
             Vector2 badelineBasePosition;
             BadelineBoss badeline;
+            public override void OnBegin(Level level)
+            {
+                BrisaniaDSides.CutsceneDummify(level.Tracker.GetEntity<Player>());
+                // Badeline waits ahead of the spot the player walks to; the boss later takes her place.
+                badelineBasePosition = new Vector2(level.Bounds.Left + 160, level.Bounds.Bottom - 40);
+                level.Add(dummy = new BadelineDummy(badelineBasePosition));
+                Add(new Coroutine(Routine(level), true));
+            }
             private IEnumerator Routine(Level level)
             {
                 

@@ -123,7 +123,7 @@ namespace Celeste.Mod.BrisaniaDSides {
             // level and is removed here.
             if(badeline != null) badeline.RemoveSelf();
             level.Camera.Position = player.CameraTarget;
-            BrisaniaDSides.SetLevelFlag(level, flag);
+            BrisaniaDSides.SetLevelFlag(level, BeyondTheHorizonCutsceneEvent.flag);
         }
     }
 }

@@ -30,6 +30,14 @@ namespace Celeste.Mod.BrisaniaDSides
         public const string CutsceneFlag = "ReconciliationCutsceneFlag";
         public BadelineBoost booster = null;
         public ReconciliationCutscene(bool fadeInOnSkip = true, bool endingChapterAfter = false) : base(fadeInOnSkip, endingChapterAfter) {}
+        public override void OnBegin(Level level)
+        {
+            BrisaniaDSides.CutsceneDummify(level.Tracker.GetEntity<Player>());
+            // Badeline waits where the orb appears when the cutscene ends.
+            badelineBasePosition = new Vector2(level.Bounds.Left + 280, level.Bounds.Bottom - 100);
+            level.Add(dummy = new BadelineDummy(badelineBasePosition));
+            Add(new Coroutine(Routine(level), true));
+        }
         private IEnumerator Routine(Level level)
         {
             Player p = level.Tracker.GetEntity<Player>();

@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Collections.Generic;
 using Monocle;
 using Microsoft.Xna.Framework;
+using Celeste.Mod;
 using Celeste.Mod.Entities;
 using MonoMod.Utils;
 
@@ -13,6 +14,12 @@ namespace Celeste.Mods.DSModHelper {
   [CustomEntity("DSModHelper/FlagControlledClutterDoor")]
   class FlagControlledClutterDoor : ClutterDoor {
     string FlagName;
+    public FlagControlledClutterDoor(EntityData data, Vector2 offset, Session session) : base(data, offset, session) {
+      FlagName = data.Attr("flag");
+    }
+    public static Entity Load(Level level, LevelData levelData, Vector2 offset, EntityData entityData) {
+      return new FlagControlledClutterDoor(entityData, offset, level.Session);
+    }
     public static bool IsLocked(On.Celeste.ClutterDoor.orig_IsLocked orig, ClutterDoor self, Session session) {
       // The hook runs for every clutter door, so only this subclass uses its flag and every other
       // door keeps the game's own check.

@@ -45,7 +45,7 @@ namespace Example
                     case "save": SaveData.Instance.Name = w[1]; break;
                     case "levelset": SaveData.Instance.LevelSets.Add(new LevelSetStats { Name = w[1], UnlockedAreas = int.Parse(w[2]) }); break;
                     case "area": AreaData.Areas.Add(new AreaData { SID = w[1] }); break;
-                    case "collected": SaveData.Instance.Strawberries.Add((Level.Session.Area, new EntityID(w[1], int.Parse(w[2])))); break;
+                    case "collected": SaveData.Instance.Strawberries.Add((SaveData.Instance.LastArea, new EntityID(w[1], int.Parse(w[2])))); break;
                     case "flashes": Settings.Instance.DisableFlashes = w[1] == "off"; break;
                     case "backdrop": Level.Foreground.Backdrops.Add(new Backdrop()); Level.Foreground.Backdrops.Last().Tags.Add(w[1]); break;
                     case "room": Level.Map.Add(room = new LevelData { Name = w[1], Bounds = new Rectangle(int.Parse(w[2]), int.Parse(w[3]), int.Parse(w[4]), int.Parse(w[5])) }); break;

@@ -40,7 +40,7 @@ namespace Monocle
     {
         public EntityList Entities;
         public Tracker Tracker;
-        public float TimeActive, RawTimeActive;
+        public float RawTimeActive;
         public event Action OnEndOfFrame;
 
         public Scene()
@@ -60,7 +60,6 @@ namespace Monocle
                 if (entity.Active)
                     entity.Update();
             }
-            TimeActive += Engine.DeltaTime;
             RawTimeActive += Engine.RawDeltaTime;
         }
 

@@ -70,6 +70,7 @@ namespace Tests
             Assert.Contains("say brisania_dsides_finale_bth_badeline: ", played.Output);
             Assert.Contains("subtitle: Not now. I'm not ready.\n", played.Output);
             Assert.Contains("say brisania_dsides_mid_boss_floating", played.Output);
+            Assert.Single(Regex.Matches(played.Output, "sound event:/char/badeline/disappear"));
             Assert.Contains("flags BeyondTheHorizonCutscene__a", played.Output);
             Assert.Empty(played.All("BadelineDummy"));
         }

@@ -103,7 +103,8 @@ namespace Celeste.Mod.BrisaniaDSides {
         private IEnumerator BadelineVanishes()
         {
             yield return 0.2f;
-            badeline.Vanish();
+            // BadelineAppears may already have made her vanish, and a removed dummy has no level.
+            if (badeline.Scene != null) badeline.Vanish();
             Input.Rumble(RumbleStrength.Medium, RumbleLength.Medium);
 
             // Clearing the field tells OnEnd there is nothing left to remove.

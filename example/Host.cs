@@ -134,7 +134,8 @@ namespace Example
                 case "wait": Wait(float.Parse(w[1])); break;
                 case "walk": Walk(Level.Bounds.Left + float.Parse(w[1])); break;
                 case "dash": Dash(new Vector2(float.Parse(w[1]), float.Parse(w[2]))); break;
-                case "skip": Level.SkipCutscene(); break;
+                // The game reads the skip during a frame, so its end-of-frame actions run before the next frame's removes.
+                case "skip": Level.SkipCutscene(); Level.EndOfFrame(); break;
             }
         }
 

@@ -30,6 +30,17 @@ namespace Tests
             Assert.Contains("dashes 1", played.Output);
         }
 
+        [Fact]
+        public void BadelineBlocksChainSkippedMidLaunchGivesBackTheInvincibilitySetting()
+        {
+            Played played = new Played(Room + Event("BadelineBlocksChainEvent") + Rooms);
+            played.Host.Wait(5.8f);
+            played.Host.Move("skip");
+            Assert.False(SaveData.Instance.Assists.Invincible);
+            played.Host.Wait(0.1f);
+            Assert.Contains("room c07r03 timerate 1", played.Output);
+        }
+
         private static string PreBattle(string settings) => settings + "backdrop badeline_glitch\n" + Room + Event("BadelinePreBattle") + Rooms;
 
         [Fact]

@@ -27,6 +27,7 @@ namespace Celeste.Mod.BrisaniaDSides{
         public Player player;
         private BadelineBoss badeline;
         private float fade = 0;
+        private bool? invBefore;
         public BadelineBlocksChainCutscene(bool fadeInOnSkip = true, bool endingChapterAfter = false) : base(fadeInOnSkip, endingChapterAfter)
         {
             // A very negative depth draws this entity, and so the white fade rectangle, in front
@@ -70,8 +71,8 @@ namespace Celeste.Mod.BrisaniaDSides{
             level.Add(badeline);
             level.ResetZoom();
             // Invincibility is forced on only during the launch and fall. The player's own setting
-            // is restored once they land.
-            bool invBefore = SaveData.Instance.Assists.Invincible;
+            // is restored once they land, or in OnEnd when the cutscene is skipped before that.
+            invBefore = SaveData.Instance.Assists.Invincible;
             SaveData.Instance.Assists.Invincible = true;
 
             player.DummyAutoAnimate = true;
@@ -88,7 +89,7 @@ namespace Celeste.Mod.BrisaniaDSides{
                 player.Facing = Facings.Right;
                 yield return null;
             }
-            SaveData.Instance.Assists.Invincible = invBefore;
+            SaveData.Instance.Assists.Invincible = invBefore.Value;
         }
         public IEnumerator BaddyDestroysBlock()
         {
@@ -126,6 +127,7 @@ namespace Celeste.Mod.BrisaniaDSides{
         public override void OnEnd(Level level)
         {
             level.Session.Inventory.Dashes = 1;
+            if (invBefore.HasValue) SaveData.Instance.Assists.Invincible = invBefore.Value;
             player.StateMachine.Locked = false;
             player.ForceCameraUpdate = false;
             player.Depth = 0;

@@ -13,18 +13,13 @@ namespace Tests
         private const string Door = Room + "DSModHelper/FlagControlledClutterDoor 200 144 24 32 flag=door\nwait 0.1\n";
 
         [Fact]
-        public void FlagControlledClutterDoorOpensWhileItsFlagIsUnset()
+        public void FlagControlledClutterDoorStaysLockedUntilItsFlagIsSet()
         {
-            Assert.Contains("entity FlagControlledClutterDoor (200, 144) not collidable", Run(Door).Output);
-        }
-
-        [Fact]
-        public void FlagControlledClutterDoorStaysLockedWhileItsFlagIsSet()
-        {
-            Played played = new Played(Door);
-            played.Host.Level.Session.SetFlag("door");
-            played.Host.Run();
+            Played played = Run(Door);
             Assert.Contains("entity FlagControlledClutterDoor (200, 144)\n", played.Output);
+            played.Host.Level.Session.SetFlag("door");
+            played.Host.Wait(0.1f);
+            Assert.Contains("entity FlagControlledClutterDoor (200, 144) not collidable", played.Output);
         }
 
         [Fact]
@@ -39,7 +34,10 @@ namespace Tests
             module.Unload();
             try
             {
-                Assert.Contains("entity FlagControlledClutterDoor (200, 144)\n", Run(Door).Output);
+                Played played = new Played(Door);
+                played.Host.Level.Session.SetFlag("door");
+                played.Host.Run();
+                Assert.Contains("entity FlagControlledClutterDoor (200, 144)\n", played.Output);
             }
             finally
             {

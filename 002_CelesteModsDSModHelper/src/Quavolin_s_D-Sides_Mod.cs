@@ -24,7 +24,7 @@ namespace Celeste.Mods.DSModHelper {
       // The hook runs for every clutter door, so only this subclass uses its flag and every other
       // door keeps the game's own check.
       if (self is FlagControlledClutterDoor door)
-        return session.GetFlag(door.FlagName);
+        return !session.GetFlag(door.FlagName);
       else
         return orig(self, session);
     }

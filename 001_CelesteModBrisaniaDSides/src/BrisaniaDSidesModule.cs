@@ -50,6 +50,7 @@ namespace Celeste.Mod.BrisaniaDSides{
             }
         }
         public override void Unload() {
+            On.Celeste.SaveData.AfterInitialize -= onSaveDataAfterInitialize;
         }
         public static string FinaleGoldenFlag= "finaleGoldenGet";
         /// <summary>
@@ -59,7 +60,7 @@ namespace Celeste.Mod.BrisaniaDSides{
         public static void AddCutscene(Level level, CutsceneEntity cutscene, string flag)
         {
             if (flag == null) level.Add(cutscene);
-            if (!CheckLevelFlag(level, flag)) {
+            else if (!CheckLevelFlag(level, flag)) {
                 level.Add(cutscene);
                 SetLevelFlag(level, flag);
             }

@@ -80,9 +80,8 @@ namespace Celeste.Mod.BrisaniaDSides{
             player.StateMachine.Locked = false;
             player.FinalBossPushLaunch(-1);
             yield return 1f;
-            // 11 is the dummy state, the same value as Player.StDummy. Relocking keeps the launch
-            // from handing control back.
-            player.StateMachine.State = 11;
+            // Relocking keeps the launch from handing control back.
+            player.StateMachine.State = Player.StDummy;
             player.StateMachine.Locked = true;
 
             while (!player.OnGround(1)) {
@@ -132,7 +131,7 @@ namespace Celeste.Mod.BrisaniaDSides{
             player.ForceCameraUpdate = false;
             player.Depth = 0;
             player.Active = player.Visible = true;
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
             player.X = (int) player.X;
             player.Y = (int) player.Y;
             level.Camera.Position = player.CameraTarget;   

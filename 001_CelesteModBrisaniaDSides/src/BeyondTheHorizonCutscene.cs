@@ -117,7 +117,7 @@ namespace Celeste.Mod.BrisaniaDSides {
             player.ForceCameraUpdate = false;
             player.Depth = 0;
             player.Active = player.Visible = true;
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
             player.X = (int) player.X;
             player.Y = (int) player.Y;
             // If the scene is skipped before BadelineVanishes runs, the dummy is still in the

@@ -86,7 +86,7 @@ namespace Celeste.Mod.BrisaniaDSides{
             player.ForceCameraUpdate = false;
             player.Depth = 0;
             player.Active = player.Visible = true;
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
             // The cast truncates toward zero, so -3.7 becomes -3, not -4.
             player.X = (int) player.X;
             player.Y = (int) player.Y;

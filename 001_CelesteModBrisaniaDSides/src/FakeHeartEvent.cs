@@ -75,7 +75,7 @@ namespace Celeste.Mod.BrisaniaDSides {
             player.ForceCameraUpdate = false;
             player.Depth = 0;
             player.Active = player.Visible = true;
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
             player.X = (int) player.X;
             player.Y = (int) player.Y;
             level.Camera.Position = player.CameraTarget;

@@ -244,7 +244,7 @@ namespace Celeste.Mod.BrisaniaDSides
         public override void OnBegin(Level level)
         {
             player = level.Tracker.GetEntity<Player>();
-            player.StateMachine.State = 11;
+            player.StateMachine.State = Player.StDummy;
             // Pausing stays blocked until OnEnd.
             level.PauseLock = true;
             Add(new Coroutine(Cutscene(level), true));
@@ -314,7 +314,7 @@ namespace Celeste.Mod.BrisaniaDSides
             player.Depth = 0;
             player.Active = true;
             player.Visible = true;
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
             // Snaps the player to whole units.
             player.X = (float)((int)player.X);
             player.Y = (float)((int)player.Y);

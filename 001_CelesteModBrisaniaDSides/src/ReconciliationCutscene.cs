@@ -63,7 +63,7 @@ namespace Celeste.Mod.BrisaniaDSides
             player.Depth = 0;
             player.Active = true;
             player.Visible = true;
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
             // Snaps the player to whole units.
             player.X = (float)((int)player.X);
             player.Y = (float)((int)player.Y);

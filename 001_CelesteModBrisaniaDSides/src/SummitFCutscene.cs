@@ -40,7 +40,7 @@ namespace Celeste.Mod.BrisaniaDSides
         public override void OnBegin(Level level)
         {
             player = level.Tracker.GetEntity<Player>();
-            player.StateMachine.State = 11;
+            player.StateMachine.State = Player.StDummy;
             Add(new Coroutine(Cutscene(level), true));
         }
         private IEnumerator Cutscene(Level level)

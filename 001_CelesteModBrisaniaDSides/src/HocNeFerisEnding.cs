@@ -270,7 +270,7 @@ namespace Celeste.Mod.BrisaniaDSides
             }
             int sectionEnd = musicStartEnd;
             // The first picture starts breaking only when the background has reached full purple.
-            while (GetMusicTime(music) < 28800)
+            while (GetMusicTime(music) < musicStartEnd)
             {
                 yield return null;
             }

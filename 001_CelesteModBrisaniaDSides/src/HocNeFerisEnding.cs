@@ -322,7 +322,7 @@ namespace Celeste.Mod.BrisaniaDSides
             level.Camera.Position = player.CameraTarget;
             Audio.Stop(music, true);
             ZalrotraHelper.ZalrotraHelper.Teleport(level, player, "c08r01", new Vector2(152, 136), true, Player.IntroTypes.None, false, "");
-            BrisaniaDSides.SetLevelFlag(level, "HocNeFerisEnding");
+            BrisaniaDSides.SetLevelFlag(level, HocNeFerisEndingEvent.flag);
         }
     }
 }

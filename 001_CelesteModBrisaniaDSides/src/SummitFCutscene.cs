@@ -19,11 +19,11 @@ namespace Celeste.Mod.BrisaniaDSides
             Level level = scene as Level;
             // The flag is set as soon as the cutscene is added, so adding this event again in the
             // level does not start it a second time.
-            if (!BrisaniaDSides.CheckLevelFlag(level, "SummitFChainCutsceneFlag"))
+            if (!BrisaniaDSides.CheckLevelFlag(level, SummitFCutscene.CutsceneFlag))
             {
                 SummitFCutscene summitFCutscene = new SummitFCutscene();
                 level.Add(summitFCutscene);
-                BrisaniaDSides.SetLevelFlag(level, "SummitFChainCutsceneFlag");
+                BrisaniaDSides.SetLevelFlag(level, SummitFCutscene.CutsceneFlag);
             }
         }
     }

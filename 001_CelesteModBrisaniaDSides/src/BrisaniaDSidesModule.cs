@@ -123,10 +123,10 @@ namespace Celeste.Mod.BrisaniaDSides{
             // first matching axis is corrected.
             if (dir.X != 0f && Math.Abs(dir.X) < Tolerancing) {
                 dir.X = 0f;
-                dir.Y = (float)Math.Sign(dir.Y);
+                dir.Y = Math.Sign(dir.Y);
             } else if (dir.Y != 0f && Math.Abs(dir.Y) < Tolerancing) {
                 dir.Y = 0f;
-                dir.X = (float)Math.Sign(dir.X);
+                dir.X = Math.Sign(dir.X);
             }
             return dir;
         }

@@ -44,7 +44,7 @@ namespace Celeste.Mod.BrisaniaDSides
             Player player = SceneAs<Level>().Tracker.GetEntity<Player>();
             BrisaniaDSides.CutsceneDummify(player);
             // Theo's position is relative to the room's top-left corner.
-            theo = new NPC(new Vector2((float)level.Bounds.Left + 202, (float)level.Bounds.Top + 160));
+            theo = new NPC(new Vector2(level.Bounds.Left + 202, level.Bounds.Top + 160));
             theo.Add(theo.Sprite = GFX.SpriteBank.Create("theo"));
             theo.IdleAnim = "idle";
             theo.MoveAnim = "walk";

@@ -88,7 +88,7 @@ namespace Celeste.Mod.BrisaniaDSides
 
         private IEnumerator BadelineAppears()
         {
-            Microsoft.Xna.Framework.Vector2 position2 = Level.GetSpawnPoint(player.Position);
+            Vector2 position2 = Level.GetSpawnPoint(player.Position);
             // Facing is ±1, so Badeline appears 8 px ahead of the player.
             position2.X += 8f * (float)player.Facing;
             badeline = new BadelineDummy(position2);

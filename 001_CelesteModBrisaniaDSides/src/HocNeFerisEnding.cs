@@ -82,7 +82,7 @@ namespace Celeste.Mod.BrisaniaDSides
         public HocNeFerisEnding(bool fadeInOnSkip = true, bool endingChapterAfter = false) : base(fadeInOnSkip, endingChapterAfter)
         {
             textures = GetTextures();
-            Tag = (int)Tags.HUD;
+            Tag = Tags.HUD;
             Depth = 10;
         }
         private List<MTexture> GetTextures()
@@ -316,8 +316,8 @@ namespace Celeste.Mod.BrisaniaDSides
             player.Visible = true;
             player.StateMachine.State = Player.StNormal;
             // Snaps the player to whole units.
-            player.X = (float)((int)player.X);
-            player.Y = (float)((int)player.Y);
+            player.X = (int)player.X;
+            player.Y = (int)player.Y;
             level.PauseLock = false;
             level.Camera.Position = player.CameraTarget;
             Audio.Stop(music, true);

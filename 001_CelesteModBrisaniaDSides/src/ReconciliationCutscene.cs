@@ -65,8 +65,8 @@ namespace Celeste.Mod.BrisaniaDSides
             player.Visible = true;
             player.StateMachine.State = Player.StNormal;
             // Snaps the player to whole units.
-            player.X = (float)((int)player.X);
-            player.Y = (float)((int)player.Y);
+            player.X = (int)player.X;
+            player.Y = (int)player.Y;
             level.Camera.Position = player.CameraTarget;
             BrisaniaDSides.SetLevelFlag(level, CutsceneFlag);
         }

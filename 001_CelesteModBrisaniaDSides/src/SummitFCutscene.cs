@@ -56,7 +56,7 @@ namespace Celeste.Mod.BrisaniaDSides
         public IEnumerator WalkToCenter()
         {
             Level level = SceneAs<Level>();
-            yield return player.DummyWalkTo((float)level.Bounds.Center.X);
+            yield return player.DummyWalkTo(level.Bounds.Center.X);
             yield return 0.1f;
         }
         public IEnumerator SpawnBoostRefillRoutine()

@@ -152,11 +152,11 @@ namespace Celeste.Mod.BrisaniaDSides{
             // NullReferenceException.
             return o.GetType().GetField(fieldname, flags).GetValue(o);
         }
-        public static object runMethod(object o, string fieldname, object[] args){
+        public static object runMethod(object o, string methodname, object[] args){
             // Only non-public instance methods are searched. A public name returns null, and
             // Invoke then throws.
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
-            return o.GetType().GetMethod(fieldname, flags).Invoke(o, args);
+            return o.GetType().GetMethod(methodname, flags).Invoke(o, args);
         }
     }
     public class BrisaniaDSidesSaveData : EverestModuleSaveData {

@@ -88,10 +88,10 @@ namespace Celeste.Mod.BrisaniaDSides
 
         private IEnumerator BadelineAppears()
         {
-            Vector2 position2 = Level.GetSpawnPoint(player.Position);
+            Vector2 position = Level.GetSpawnPoint(player.Position);
             // Facing is ±1, so Badeline appears 8 px ahead of the player.
-            position2.X += 8f * (float)player.Facing;
-            badeline = new BadelineDummy(position2);
+            position.X += 8f * (float)player.Facing;
+            badeline = new BadelineDummy(position);
             Level.Add(badeline);
             yield break;
         }

@@ -72,9 +72,9 @@ namespace Celeste.Mod.BrisaniaDSides
             {
                 item.ForceVisible = on;
             }
-            foreach (Backdrop item2 in level.Foreground.GetEach<Backdrop>("badeline_glitch"))
+            foreach (Backdrop item in level.Foreground.GetEach<Backdrop>("badeline_glitch"))
             {
-                item2.ForceVisible = on;
+                item.ForceVisible = on;
             }
         }
 
@@ -85,9 +85,9 @@ namespace Celeste.Mod.BrisaniaDSides
             {
                 item.FadeAlphaMultiplier = max ? Math.Max(item.FadeAlphaMultiplier, alpha) : alpha;
             }
-            foreach (Backdrop item2 in level.Foreground.GetEach<Backdrop>("badeline_glitch"))
+            foreach (Backdrop item in level.Foreground.GetEach<Backdrop>("badeline_glitch"))
             {
-                item2.FadeAlphaMultiplier = max ? Math.Max(item2.FadeAlphaMultiplier, alpha) : alpha;
+                item.FadeAlphaMultiplier = max ? Math.Max(item.FadeAlphaMultiplier, alpha) : alpha;
             }
         }
         public static IEnumerator GlitchRoutine(float duration, bool stayOn)

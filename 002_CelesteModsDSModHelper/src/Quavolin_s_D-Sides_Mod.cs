@@ -68,8 +68,8 @@ namespace Celeste.Mods.DSModHelper {
       // The tint is halfway to gray. For example, pure red (255,0,0) becomes about (191,64,64).
       Color tint = Color.Lerp(Colour, Color.Gray, 0.5f);
       oldSprite.SetColor(tint);
-      VertexLight colour = instance.Get<VertexLight>("light");
-      colour.Color = Color.Lerp(Colour, Color.White, 0.5f);
+      VertexLight light = instance.Get<VertexLight>("light");
+      light.Color = Color.Lerp(Colour, Color.White, 0.5f);
       ParticleType particles = new ParticleType(HeartGem.P_BlueShine);
       particles.Color = tint;
       instance.Set<ParticleType>("shineParticle", particles);

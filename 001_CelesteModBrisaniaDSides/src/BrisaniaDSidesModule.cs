@@ -131,8 +131,7 @@ namespace Celeste.Mod.BrisaniaDSides{
             return dir;
         }
         public static List<T> entitiesOfType<T>(Scene s) where T:Entity {
-            List<T> l = s.Entities.FindAll<T>();
-            return l;
+            return s.Entities.FindAll<T>();
         }
         public static int SwitchCollectedCount(){
             // Counts the true entries among the seven switch slots.

@@ -159,7 +159,7 @@ namespace Celeste.Mod.BrisaniaDSides
             }
             // Runs once per frame until every piece is broken. A piece breaking this frame still
             // has its wait left, so it cannot pass the break on in the same pass.
-            for (; !pieces.TrueForAll(x => x.broken);)
+            while (!pieces.TrueForAll(x => x.broken))
             {
                 for (int k = 0; k < pieces.Count; ++k)
                 {
